@@ -74,6 +74,9 @@ namespace KueSync {
         delegate bool ShowEnumProc(IntPtr hWnd, IntPtr lParam);
         [DllImport("kernel32.dll")]
         static extern uint SetThreadExecutionState(uint esFlags);
+        const uint ES_CONTINUOUS = 0x80000000;
+        const uint ES_SYSTEM_REQUIRED = 0x00000001;
+        const uint ES_DISPLAY_REQUIRED = 0x00000002;
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         struct DISPLAY_DEVICE {
             public int cb;
@@ -304,7 +307,10 @@ namespace KueSync {
             return sb.ToString();
         }
 
-        static void HoldAwake() {}
+        // Keep the system and the display awake while the host runs.
+        static void HoldAwake() {
+            try { SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED); } catch { }
+        }
 
         public static void Tick(string baseUrl) {
             HoldAwake();
