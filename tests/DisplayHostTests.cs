@@ -116,28 +116,20 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J8_APlacementWithin5sIsRefused() {
-            leader.Say("assign showflow " + Second, "open showflow");
-            Assert.True(TickUntil("event showflow: placed full-screen") >= 0);
-            leader.Say("open showflow");
-            Assert.True(TickUntil("event showflow: closed") >= 0);
-            leader.Say("open showflow");
-            Assert.True(TickUntil("event showflow: open refused (placed ") >= 0);
-        }
-
-        [Fact]
-        public void J8_AFourthPlacementWithin60sIsRefused() {
-            leader.Say("seconds showflow", "assign second-showflow " + Second);
+        public void J8_APlacementWithin5sOrAFourthWithin60sIsRefused() {
+            leader.Say("assign showflow " + Second);
             for (int i = 0; i < 3; i++) {
                 from = leader.Count;
-                leader.Say("open second-showflow");
-                Assert.True(TickUntil("event second-showflow: placed full-screen") >= 0);
-                leader.Say("open second-showflow");
-                Assert.True(TickUntil("event second-showflow: closed") >= 0);
+                leader.Say("open showflow");
+                Assert.True(TickUntil("event showflow: placed full-screen") >= 0);
+                leader.Say("open showflow");
+                Assert.True(TickUntil("event showflow: closed") >= 0);
+                leader.Say("open showflow");
+                Assert.True(TickUntil("event showflow: open refused (placed ") >= 0);
                 Thread.Sleep(5000);
             }
-            leader.Say("open second-showflow");
-            Assert.True(TickUntil("event second-showflow: open refused (placed 3 times in the last minute") >= 0);
+            leader.Say("open showflow");
+            Assert.True(TickUntil("event showflow: open refused (placed 3 times in the last minute") >= 0);
         }
 
         [Fact]
