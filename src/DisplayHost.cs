@@ -286,8 +286,7 @@ namespace KueSync {
             }
             // Virtual displays driving a mirrored monitor: listed separately
             // with the display they mirror.
-            List<DupMon> dups = Mirrors(screens);
-            foreach (DupMon m in dups) {
+            foreach (DupMon m in Mirrors(screens)) {
                 // Mirrors only yields entries for adapters that match a listed screen. With no
                 // screens there are no dups, so this separator always follows a display entry.
                 sb.Append(screens.Length > 0 ? "," : "");

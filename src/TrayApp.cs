@@ -40,7 +40,7 @@ namespace KueSync {
         // The answer's body, or null on any failure.
         public static string HttpGet(string url, int timeoutMs) {
             try {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+                WebRequest req = WebRequest.Create(url);
                 req.Timeout = timeoutMs;
                 using (WebResponse resp = req.GetResponse())
                 using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -51,7 +51,7 @@ namespace KueSync {
         // True on a 2xx answer, false on any failure.
         public static bool HttpPostJsonOk(string url, string json, int timeoutMs) {
             try {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+                WebRequest req = WebRequest.Create(url);
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.Timeout = timeoutMs;
