@@ -34,7 +34,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J1_QuitClosesThePlacedTwinsOnly_CloseScreensThePrimaryPages() {
+        public void QuitClosesThePlacedTwinsOnly_CloseScreensThePrimaryPages() {
             leader.Say("seconds notes", "assign second-notes " + Second, "assign golight " + Second,
                 "open golight", "open second-notes");
             Assert.True(TickUntil("event second-notes: placed full-screen") >= 0);
@@ -52,7 +52,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J2_ReportsTheDisplaysOnChange_AgainWhenLost_RetriesAFailedPost() {
+        public void ReportsTheDisplaysOnChange_AgainWhenLost_RetriesAFailedPost() {
             leader.Say("forget");
             int report = TickUntil("report ");
             Assert.Contains("{\"id\":\"builtin\",", leader[report]);
@@ -71,7 +71,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J3_PlacesAnAssignedPageInEdgeOnItsDisplay() {
+        public void PlacesAnAssignedPageInEdgeOnItsDisplay() {
             leader.Say("assign clock " + Second, "open clock");
             int placed = TickUntil("event clock: placed full-screen on " + Second + " (1024x768)");
             Assert.True(placed >= 0);
@@ -80,7 +80,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J4_ChoosingAPlacedPageAgainClosesIt() {
+        public void ChoosingAPlacedPageAgainClosesIt() {
             leader.Say("assign kuelights " + Second, "open kuelights");
             Assert.True(TickUntil("event kuelights: placed full-screen") >= 0);
             leader.Say("open kuelights");
@@ -90,7 +90,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J5_PrimaryOrMissingDisplayFallsBackToTheBrowser() {
+        public void PrimaryOrMissingDisplayFallsBackToTheBrowser() {
             leader.Say("assign kuelights window", "assign showflow w-640x480-R3000",
                 "open kuelights", "open showflow");
             Assert.True(TickUntil("event showflow: assigned to w-640x480-R3000 but that display is not attached -> browser") >= 0);
@@ -98,14 +98,14 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J6_OpenFromTheLeaderGoesFullScreenOnThePrimary() {
+        public void OpenFromTheLeaderGoesFullScreenOnThePrimary() {
             leader.Say("openfull notes");
             Assert.True(TickUntil("event notes: placed full-screen on the primary display builtin (opened from the Leader)") >= 0);
             Assert.True(leader.Find(from, "page /notes?full=1", 5000) >= 0);
         }
 
         [Fact]
-        public void J7_TwinOpensAtItsOwnPathAndClosesWhenDropped() {
+        public void TwinOpensAtItsOwnPathAndClosesWhenDropped() {
             leader.Say("seconds clock", "assign second-clock " + Second, "open second-clock");
             Assert.True(TickUntil("event second-clock: placed full-screen on " + Second) >= 0);
             Assert.True(leader.Find(from, "page /clock/2?hosted=1", 5000) >= 0);
@@ -116,7 +116,7 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J8_APlacementWithin5sOrAFourthWithin60sIsRefused() {
+        public void APlacementWithin5sOrAFourthWithin60sIsRefused() {
             leader.Say("assign showflow " + Second);
             for (int i = 0; i < 3; i++) {
                 from = leader.Count;
@@ -133,13 +133,13 @@ namespace KueSync.Tests {
         }
 
         [Fact]
-        public void J9_AGoneMirrorMeansTheFirstNonPrimaryDisplay() {
+        public void AGoneMirrorMeansTheFirstNonPrimaryDisplay() {
             leader.Say("seconds golight", "assign second-golight x:w-dup-0-1", "open second-golight");
             Assert.True(TickUntil("event second-golight: placed full-screen on " + Second + " (1024x768)") >= 0);
         }
 
         [Fact]
-        public void J10_AFrontRequestForAMissingExplorerWindowSaysSo() {
+        public void AFrontRequestForAMissingExplorerWindowSaysSo() {
             leader.Say("front No Such Folder");
             DisplayHost.Tick(leader.Url);
             Assert.True(leader.Find(from, "event KueSync Files: File Explorer window for \"No Such Folder\" was not found within 6 s", 8000) >= 0);
